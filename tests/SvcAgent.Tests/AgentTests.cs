@@ -82,7 +82,6 @@ public sealed class AgentTests
         Exception e = Assert.Throws<Exception>(() => new Agent().Send("nosuch", new byte[] { 1, 2, 3 }));
 
         Assert.Equal("#27080", e.Message);
-        Thread.Sleep(200);
         AssertNothingQueued();
     }
 
