@@ -15,7 +15,10 @@
 #include <time.h>
 #include <unistd.h>
 
-/* The socket path of a pipe: the text after the last backslash of its name is the pipe's name. */
+/*
+ * The socket path of a pipe: the text after the last backslash of its name is the pipe's name.
+ * A path too long for a socket address gives 0, with errno set.
+ */
 static int socket_path(const char *filename, char *path, size_t size)
 {
     const char *name = strrchr(filename, '\\');
@@ -25,8 +28,12 @@ static int socket_path(const char *filename, char *path, size_t size)
     if (dir == NULL || *dir == '\0')
         dir = "/tmp";
 
-    return snprintf(path, size, "%s%sCoreFxPipe_%s", dir,
-                    dir[strlen(dir) - 1] == '/' ? "" : "/", name) < (int)size;
+    if (snprintf(path, size, "%s%sCoreFxPipe_%s", dir,
+                 dir[strlen(dir) - 1] == '/' ? "" : "/", name) < (int)size)
+        return 1;
+
+    errno = ENAMETOOLONG;
+    return 0;
 }
 
 void *CreateFile(const char *filename, unsigned int desiredAccess, unsigned int shareModes,
@@ -39,10 +46,7 @@ void *CreateFile(const char *filename, unsigned int desiredAccess, unsigned int 
     memset(&address, 0, sizeof(address));
     address.sun_family = AF_UNIX;
     if (!socket_path(filename, address.sun_path, sizeof(address.sun_path)))
-    {
-        errno = ENAMETOOLONG;
         return (void *)-1;
-    }
 
     fd = socket(AF_UNIX, SOCK_STREAM, 0);
     if (fd < 0)
@@ -103,10 +107,7 @@ int WaitNamedPipe(const char *name, unsigned int timeout)
     unsigned int waited;
 
     if (!socket_path(name, path, sizeof(path)))
-    {
-        errno = ENAMETOOLONG;
         return 0;
-    }
 
     for (waited = 0; stat(path, &info) != 0 || !S_ISSOCK(info.st_mode); waited += 50)
     {
