@@ -86,7 +86,7 @@ namespace EASendMailSvcAgent
 
             base64CodeArray = null;
             // Counting pass; the second call below copies the kept characters into a buffer of
-            // that length.
+            // that length, rounded up to whole groups of four.
             nLen = CalcBase64BytesFromUnicodeChars(charsToDecode, ref base64CodeArray);
 
             if (nLen < 3)
@@ -95,9 +95,13 @@ namespace EASendMailSvcAgent
                 return nRetLen;
             }
 
-            base64CodeArray = new byte[nLen];
+            base64CodeArray = new byte[(nLen + 3) / 4 * 4];
 
             nLen = CalcBase64BytesFromUnicodeChars(charsToDecode, ref base64CodeArray);
+
+            // Unpadded text is completed with '=' to a whole last group of four.
+            for (; nLen % 4 != 0; nLen++)
+                base64CodeArray[nLen] = (byte)'=';
 
             // figure out exactly how many bytes the set will occupy
             for (j = 0; base64CodeArray[nLen - j - 1] == '='; j++)

@@ -86,13 +86,17 @@ public sealed class AgentTests
     }
 
     [Theory]
-    [InlineData(102)] // no padding
-    [InlineData(101)] // one '='
-    [InlineData(100)] // two '='
-    public void Base64BrokenByLineBreaksArrivesDecoded(int length)
+    [InlineData(102, false)] // no padding
+    [InlineData(101, false)] // one '='
+    [InlineData(100, false)] // two '='
+    [InlineData(101, true)] // one '=' left out
+    public void Base64BrokenByLineBreaksArrivesDecoded(int length, bool unpadded)
     {
         byte[] message = Enumerable.Range(0, length).Select(i => (byte)(255 - i)).ToArray();
         string base64 = Convert.ToBase64String(message, Base64FormattingOptions.InsertLineBreaks);
+
+        if (unpadded)
+            base64 = base64.TrimEnd('=');
 
         Assert.Contains("\r\n", base64);
         new Agent().Send("", base64);
