@@ -16,32 +16,39 @@ namespace EASendMailSvcAgent
 
             // connecting to the service pipe
             pipeClient.Connect();
-            msgRespond = pipeClient.ReceiveMessage();
 
-            // Checking target instance name at first
-            if (instance != null && instance.Length > 0)
+            // The pipe is closed however the exchange ends, a refused instance included.
+            try
             {
-                pipeClient.SendCommand(instance);
                 msgRespond = pipeClient.ReceiveMessage();
 
-                // The check works by searching the reply text for a looked-up marker; its presence
-                // means the instance is unusable and nothing is sent.
-                if (msgRespond.Body.IndexOf(StringResources.Lookup(27097)) != -1)
-                    throw new Exception(StringResources.Lookup(27080));
+                // Checking target instance name at first
+                if (instance != null && instance.Length > 0)
+                {
+                    pipeClient.SendCommand(instance);
+                    msgRespond = pipeClient.ReceiveMessage();
+
+                    // The check works by searching the reply text for a looked-up marker; its presence
+                    // means the instance is unusable and nothing is sent.
+                    if (msgRespond.Body.IndexOf(StringResources.Lookup(27097)) != -1)
+                        throw new Exception(StringResources.Lookup(27080));
+                }
+
+                // send the email data
+                pipeClient.SendData(data);
+
+                msgRespond = pipeClient.ReceiveMessage();
+
+                // The service's reply is echoed back unchanged except for its kind, which serves as
+                // the acknowledgement before disconnecting.
+                msgRespond.Header.Kind = PipeClient.CommandKind.Text;
+                pipeClient.SendMessage(msgRespond);
             }
-
-            // send the email data
-            pipeClient.SendData(data);
-
-            msgRespond = pipeClient.ReceiveMessage();
-
-            // The service's reply is echoed back unchanged except for its kind, which serves as
-            // the acknowledgement before disconnecting.
-            msgRespond.Header.Kind = PipeClient.CommandKind.Text;
-            pipeClient.SendMessage(msgRespond);
-
-            // disconnect from the pipe
-            pipeClient.Disconnect();
+            finally
+            {
+                // disconnect from the pipe
+                pipeClient.Disconnect();
+            }
         }
 
         public void Send(String instance, String base64Data)

@@ -49,6 +49,28 @@ public sealed class AgentTests
         throw new TimeoutException("nothing arrived in " + folder);
     }
 
+    /// <summary>
+    /// The sockets that this process holds open, the pipe handles of the Kernel32 stand-in among
+    /// them. A handle closed while the list is read is left out.
+    /// </summary>
+    private static string[] OpenSockets()
+    {
+        return Directory.EnumerateFiles("/proc/self/fd")
+            .Select(fd =>
+            {
+                try
+                {
+                    return new FileInfo(fd).LinkTarget;
+                }
+                catch (IOException)
+                {
+                    return null;
+                }
+            })
+            .Where(target => target != null && target.StartsWith("socket:"))
+            .ToArray();
+    }
+
     private static void AssertNothingQueued()
     {
         Assert.Empty(Directory.GetFiles(QueueFolder, "*.eml", SearchOption.AllDirectories));
@@ -77,12 +99,19 @@ public sealed class AgentTests
     }
 
     [Fact]
-    public void UnknownInstanceThrowsAndQueuesNothing()
+    public void UnknownInstanceThrowsQueuesNothingAndClosesThePipe()
     {
+        string[] before = OpenSockets();
         Exception e = Assert.Throws<Exception>(() => new Agent().Send("nosuch", new byte[] { 1, 2, 3 }));
 
         Assert.Equal("#27080", e.Message);
         AssertNothingQueued();
+
+        // The service closes its end after the refusal; the agent must have closed its own.
+        for (int i = 0; i < 100 && OpenSockets().Except(before).Any(); i++)
+            Thread.Sleep(20);
+
+        Assert.Empty(OpenSockets().Except(before));
     }
 
     [Theory]
