@@ -155,14 +155,14 @@ sealed class PipeClient
 
         Marshal.Copy(buffer, 0, ptr, PipeClient.BUFSIZE);
 
-        int token = Marshal.ReadInt32(ptr);
-        int type = Marshal.ReadInt32(PipeClient.Increment(ptr, 4));
-        int length = Marshal.ReadInt32(PipeClient.Increment(ptr, 8));
+        int tag = Marshal.ReadInt32(ptr);
+        int kind = Marshal.ReadInt32(PipeClient.Increment(ptr, 4));
+        int totalLength = Marshal.ReadInt32(PipeClient.Increment(ptr, 8));
 
         // Header fields arrive in network (big-endian) order.
-        msgRespond.Header.Tag = IPAddress.NetworkToHostOrder((int)token);
-        msgRespond.Header.Kind = (CommandKind)IPAddress.NetworkToHostOrder((int)type);
-        msgRespond.Header.TotalLength = IPAddress.NetworkToHostOrder((int)length);
+        msgRespond.Header.Tag = IPAddress.NetworkToHostOrder(tag);
+        msgRespond.Header.Kind = (CommandKind)IPAddress.NetworkToHostOrder(kind);
+        msgRespond.Header.TotalLength = IPAddress.NetworkToHostOrder(totalLength);
 
         Marshal.FreeHGlobal(ptr);
 
@@ -197,22 +197,22 @@ sealed class PipeClient
     /// </summary>
     public void SendCommand(String instance)
     {
-        int internalTokenN = IPAddress.HostToNetworkOrder(PipeClient.ProtocolTag);
-        int headerDataLength = IPAddress.HostToNetworkOrder((int)PipeClient.CommandKind.Ack);
+        int tag = IPAddress.HostToNetworkOrder(PipeClient.ProtocolTag);
+        int kind = IPAddress.HostToNetworkOrder((int)PipeClient.CommandKind.Ack);
 
         String targetInstance = String.Format(StringResources.Lookup(27076), instance);
         byte[] instanceChars = Encoding.Default.GetBytes(targetInstance);
 
         int instanceNameLength = instanceChars.Length;
-        int taskDataLength = IPAddress.HostToNetworkOrder(4 + instanceNameLength);
-        int taskDataType = IPAddress.HostToNetworkOrder((int)instanceNameLength);
+        int totalLength = IPAddress.HostToNetworkOrder(4 + instanceNameLength);
+        int bodyLength = IPAddress.HostToNetworkOrder(instanceNameLength);
 
         IntPtr pMessage = Marshal.AllocHGlobal(16);
 
-        Marshal.WriteInt32(pMessage, internalTokenN);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), headerDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), taskDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), taskDataType);
+        Marshal.WriteInt32(pMessage, tag);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), kind);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), totalLength);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), bodyLength);
 
         byte[] messageData = new byte[16 + instanceNameLength];
 
@@ -230,24 +230,24 @@ sealed class PipeClient
     /// </summary>
     public void SendData(byte[] eml)
     {
-        int internalTokenN = IPAddress.HostToNetworkOrder(PipeClient.ProtocolTag);
+        int tag = IPAddress.HostToNetworkOrder(PipeClient.ProtocolTag);
 
-        int headerDataLength = IPAddress.HostToNetworkOrder((int)PipeClient.CommandKind.Connect);
+        int kind = IPAddress.HostToNetworkOrder((int)PipeClient.CommandKind.Connect);
 
         // EML file length
         int emailLength = eml.Length;
 
-        // message for task data type and data length
-        int taskDataLength = IPAddress.HostToNetworkOrder(4 + emailLength);
+        // total length and body length of the frame
+        int totalLength = IPAddress.HostToNetworkOrder(4 + emailLength);
 
-        int taskDataType = IPAddress.HostToNetworkOrder((int)emailLength);
+        int bodyLength = IPAddress.HostToNetworkOrder(emailLength);
 
         IntPtr pMessage = Marshal.AllocHGlobal(16);
 
-        Marshal.WriteInt32(pMessage, internalTokenN);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), headerDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), taskDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), taskDataType);
+        Marshal.WriteInt32(pMessage, tag);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), kind);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), totalLength);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), bodyLength);
 
         byte[] messageData = new byte[16];
 
@@ -283,22 +283,22 @@ sealed class PipeClient
         // side's tag.
         msg.Header.Tag = PipeClient.ProtocolTag;
 
-        int internalTokenN = IPAddress.HostToNetworkOrder(msg.Header.Tag);
+        int tag = IPAddress.HostToNetworkOrder(msg.Header.Tag);
 
-        int headerDataLength = IPAddress.HostToNetworkOrder((int)msg.Header.Kind);
+        int kind = IPAddress.HostToNetworkOrder((int)msg.Header.Kind);
 
         // The received TotalLength is reused, so the body must re-encode to the same byte count it
         // arrived with.
-        int taskDataLength = IPAddress.HostToNetworkOrder(msg.Header.TotalLength);
+        int totalLength = IPAddress.HostToNetworkOrder(msg.Header.TotalLength);
 
-        int taskDataType = IPAddress.HostToNetworkOrder((int)msg.BodyLength);
+        int bodyLength = IPAddress.HostToNetworkOrder(msg.BodyLength);
 
         IntPtr pMessage = Marshal.AllocHGlobal(16);
 
-        Marshal.WriteInt32(pMessage, internalTokenN);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), headerDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), taskDataLength);
-        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), taskDataType);
+        Marshal.WriteInt32(pMessage, tag);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 4), kind);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 8), totalLength);
+        Marshal.WriteInt32(PipeClient.Increment(pMessage, 12), bodyLength);
 
         byte[] messageData = new byte[16];
 
@@ -306,11 +306,11 @@ sealed class PipeClient
         Marshal.Copy(pMessage, messageData, 0, 16);
         Marshal.FreeHGlobal(pMessage);
 
-        // write task data 
-        byte[] taskData = Encoding.Default.GetBytes(msg.Body);
+        // write the body
+        byte[] body = Encoding.Default.GetBytes(msg.Body);
 
         WriteBytes(messageData, 0, messageData.Length);
-        WriteBytes(taskData, 0, taskData.Length);
+        WriteBytes(body, 0, body.Length);
 
     }
 
