@@ -76,14 +76,14 @@ namespace EASendMailSvcAgent
         private static int FromBase64ForUnicode(byte[] charsToDecode, ref byte[] resultData)
         {
             byte[] base64CodeArray;
-            byte[] testBuffer;
+            byte[] decodedSet;
             byte[] thisSet;
             int nRetLen;
             int nLen;
             int i;
             int j;
 
-            testBuffer = new byte[3];
+            decodedSet = new byte[3];
 
             if (charsToDecode.Length < 3)
             {
@@ -134,22 +134,22 @@ namespace EASendMailSvcAgent
             {
                 // each set of 4 characters becomes 3 bytes
                 Buffer.BlockCopy(base64CodeArray, index, thisSet, 0, 4);
-                CalcFromBaseCode(thisSet, testBuffer);
+                CalcFromBaseCode(thisSet, decodedSet);
                 index += 4;
 
                 // save the sets together
-                Buffer.BlockCopy(testBuffer, 0, resultData, targetIndex, 3);
+                Buffer.BlockCopy(decodedSet, 0, resultData, targetIndex, 3);
                 targetIndex += 3;
             }
 
             // deal with the final available set of 4 bytes
             thisSet = new byte[4];
             Buffer.BlockCopy(base64CodeArray, index, thisSet, 0, 4);
-            CalcFromBaseCode(thisSet, testBuffer);
+            CalcFromBaseCode(thisSet, decodedSet);
 
             // Only 3 - j bytes of the last group are real data; the rest came from '=' padding.
             for (i = 0; i < (3 - j); i++)
-                resultData[i + targetIndex] = testBuffer[i];
+                resultData[i + targetIndex] = decodedSet[i];
 
             return nRetLen;
         }
