@@ -87,8 +87,7 @@ namespace EASendMailSvcAgent
 
             if (charsToDecode.Length < 3)
             {
-                nRetLen = 0;
-                return nRetLen;
+                return 0;
             }
 
             base64CodeArray = null;
@@ -98,8 +97,7 @@ namespace EASendMailSvcAgent
 
             if (nLen < 3)
             {
-                nRetLen = 0;
-                return nRetLen;
+                return 0;
             }
 
             base64CodeArray = new byte[(nLen + 3) / 4 * 4];
